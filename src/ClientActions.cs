@@ -160,12 +160,12 @@ public static class ClientActions {
     public static void ReplaceLauncher(string target, int parentId, string signedManifest, string root) {
         // The running executable is the new copy. It must match the launcher entry of the signed
         // manifest before it replaces anything.
-        var release = Codec.Decode(File.ReadAllText(signedManifest), "<RSAKeyValue><Modulus>zxIOOmChKMFtDnt4zztWEr6huJRQPQ6aaQTFph16fe4tBCMw/xqWeCGJsu9zVDegK1QaXPH3j1D8dWyjjQK8FVnCYT3pcCGJXz5X0T/zloqylNirsjSUVowGI4yopnEC+KzK2MUnkKXIBlikNlJ0Z4ZkK/qGjQUXvbmqPY0fK39TtTLWylgf8rtvtHjao4P58qQn0vDdurxy5Ac3RdlbQhJOl1nnaarzrYhK/rBhuIsRcbTPMVLfegRqoPCWx9TyU38JynORlZTXMHXGJqZrs11+hhVF5nm3tESapz9brkKZp856fjlX8CcH38NrGvHaTa4+3xVIrK8e6xSALruK7+ri3l89MqhfC1FiVnd5bDsIRZE45kbeNmFfqtvIQirLTDn1Iv2HDKCQzBUAqE01Uwyi3kZ+xkOvWNDJ5LKWqaqf/edGanfY7MAgGw1HrBqCCba4Ak0MdxvzHujU/tASFOTkb4NFZLqyepEMax3IgyhSoJdAXd2TYV9yCOc9Gpfd</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+        var release = Codec.Decode(File.ReadAllText(signedManifest), Codec.PublicKey);
         string running = System.Reflection.Assembly.GetExecutingAssembly().Location;
         if (release.launcher == null || !UpdateEngine.Matches(running, release.launcher)) throw new InvalidDataException("El nuevo launcher no coincide con el manifiesto firmado.");
         target = Path.GetFullPath(target);
         string targetName = Path.GetFileNameWithoutExtension(target);
-        if (!targetName.Equals("EvveLor", StringComparison.OrdinalIgnoreCase) && !targetName.StartsWith("EltaBexInstaller", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Destino de launcher no permitido.");
+        if (!targetName.Equals("EltaBexLauncher", StringComparison.OrdinalIgnoreCase) && !targetName.StartsWith("EltaBexInstaller", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Destino de launcher no permitido.");
         if (!Path.GetExtension(target).Equals(".exe", StringComparison.OrdinalIgnoreCase) || !File.Exists(target)) throw new InvalidDataException("Destino de launcher inválido.");
         Codec.SafePath(Path.GetDirectoryName(target), Path.GetFileName(target));
         // Waits up to 45 s for the old launcher to exit. An ArgumentException means that process

@@ -225,10 +225,9 @@ namespace EltaBex
                 if (fromPackage)
                 {
                     signed = File.ReadAllText(Path.Combine(payloadRoot, "manifest.json"));
-                    // The bundled manifest is decoded with this embedded RSA public key; the
-                    // cached-manifest path below passes the same key, so both must change
-                    // together.
-                    latest = Codec.Decode(signed, "<RSAKeyValue><Modulus>zxIOOmChKMFtDnt4zztWEr6huJRQPQ6aaQTFph16fe4tBCMw/xqWeCGJsu9zVDegK1QaXPH3j1D8dWyjjQK8FVnCYT3pcCGJXz5X0T/zloqylNirsjSUVowGI4yopnEC+KzK2MUnkKXIBlikNlJ0Z4ZkK/qGjQUXvbmqPY0fK39TtTLWylgf8rtvtHjao4P58qQn0vDdurxy5Ac3RdlbQhJOl1nnaarzrYhK/rBhuIsRcbTPMVLfegRqoPCWx9TyU38JynORlZTXMHXGJqZrs11+hhVF5nm3tESapz9brkKZp856fjlX8CcH38NrGvHaTa4+3xVIrK8e6xSALruK7+ri3l89MqhfC1FiVnd5bDsIRZE45kbeNmFfqtvIQirLTDn1Iv2HDKCQzBUAqE01Uwyi3kZ+xkOvWNDJ5LKWqaqf/edGanfY7MAgGw1HrBqCCba4Ak0MdxvzHujU/tASFOTkb4NFZLqyepEMax3IgyhSoJdAXd2TYV9yCOc9Gpfd</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+                    // The bundled manifest is decoded with the key that the launcher trusts, the
+                    // same one as the server's and the cached manifest's.
+                    latest = Codec.Decode(signed, Codec.PublicKey);
                 }
                 else { latest = await Task.Run<Release>(engine.Fetch); signed = engine.LastManifestText; }
                 sessionChecked = true;
@@ -310,7 +309,7 @@ namespace EltaBex
                 if (e is WebException && File.Exists(Path.Combine(root, ".eltabex-version.json")) && File.Exists(Path.Combine(root, "Game.exe")))
                 {
                     sessionChecked = true; status.Text = "Sin conexión al servidor de parches. Puedes usar tu versión instalada.";
-                    try { Release cached = Codec.Decode(File.ReadAllText(Path.Combine(root, ".eltabex-lastmanifest.json")), "<RSAKeyValue><Modulus>zxIOOmChKMFtDnt4zztWEr6huJRQPQ6aaQTFph16fe4tBCMw/xqWeCGJsu9zVDegK1QaXPH3j1D8dWyjjQK8FVnCYT3pcCGJXz5X0T/zloqylNirsjSUVowGI4yopnEC+KzK2MUnkKXIBlikNlJ0Z4ZkK/qGjQUXvbmqPY0fK39TtTLWylgf8rtvtHjao4P58qQn0vDdurxy5Ac3RdlbQhJOl1nnaarzrYhK/rBhuIsRcbTPMVLfegRqoPCWx9TyU38JynORlZTXMHXGJqZrs11+hhVF5nm3tESapz9brkKZp856fjlX8CcH38NrGvHaTa4+3xVIrK8e6xSALruK7+ri3l89MqhfC1FiVnd5bDsIRZE45kbeNmFfqtvIQirLTDn1Iv2HDKCQzBUAqE01Uwyi3kZ+xkOvWNDJ5LKWqaqf/edGanfY7MAgGw1HrBqCCba4Ak0MdxvzHujU/tASFOTkb4NFZLqyepEMax3IgyhSoJdAXd2TYV9yCOc9Gpfd</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>"); notes.Text = "EltaBex " + cached.version + Environment.NewLine + Environment.NewLine + cached.notes; }
+                    try { Release cached = Codec.Decode(File.ReadAllText(Path.Combine(root, ".eltabex-lastmanifest.json")), Codec.PublicKey); notes.Text = "EltaBex " + cached.version + Environment.NewLine + Environment.NewLine + cached.notes; }
                     catch { notes.Text = "No se pudieron consultar las notas del parche."; }
                 }
                 else

@@ -20,6 +20,8 @@ namespace EltaBex {
     public class Journal { public string backup; public List<Change> changes = new List<Change>(); }
     public class LocalState { public string version; public string installedUtc; }
     public static class Codec {
+        // ELTABEX_UPDATES_KEY points the launcher at another update server's signing key.
+        public static string PublicKey { get { return Environment.GetEnvironmentVariable("ELTABEX_UPDATES_KEY") ?? "<RSAKeyValue><Modulus>zxIOOmChKMFtDnt4zztWEr6huJRQPQ6aaQTFph16fe4tBCMw/xqWeCGJsu9zVDegK1QaXPH3j1D8dWyjjQK8FVnCYT3pcCGJXz5X0T/zloqylNirsjSUVowGI4yopnEC+KzK2MUnkKXIBlikNlJ0Z4ZkK/qGjQUXvbmqPY0fK39TtTLWylgf8rtvtHjao4P58qQn0vDdurxy5Ac3RdlbQhJOl1nnaarzrYhK/rBhuIsRcbTPMVLfegRqoPCWx9TyU38JynORlZTXMHXGJqZrs11+hhVF5nm3tESapz9brkKZp856fjlX8CcH38NrGvHaTa4+3xVIrK8e6xSALruK7+ri3l89MqhfC1FiVnd5bDsIRZE45kbeNmFfqtvIQirLTDn1Iv2HDKCQzBUAqE01Uwyi3kZ+xkOvWNDJ5LKWqaqf/edGanfY7MAgGw1HrBqCCba4Ak0MdxvzHujU/tASFOTkb4NFZLqyepEMax3IgyhSoJdAXd2TYV9yCOc9Gpfd</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>"; } }
         public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 8 * 1024 * 1024, RecursionLimit = 32 };
         public static string Hash(string p) { using (var s = File.OpenRead(p))
             using (var sha = SHA256.Create()) { return BitConverter.ToString(sha.ComputeHash(s)).Replace("-", "").ToLowerInvariant(); } }
@@ -68,7 +70,7 @@ namespace EltaBex {
             }
             var full = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
             // The trailing separator stops a root such as C:\Game from accepting C:\GameX\file.
-            var rootFull = Path.GetFullPath(root).TrimEnd('\\') + "\\"; if (!full.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Ruta fuera del juego.");
+            var rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; if (!full.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Ruta fuera del juego.");
             // Reject link components that already exist; this also catches a junction on the target parent chain.
             for (var p = full; !string.IsNullOrEmpty(p); p = Path.GetDirectoryName(p)) { if ((Directory.Exists(p) || File.Exists(p)) && (File.GetAttributes(p) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("No se permiten enlaces en el destino: " + p); }
             return full;
@@ -82,15 +84,17 @@ namespace EltaBex {
         }
     }
     public class UpdateEngine {
-        public readonly string Root; public Action<string, int> Progress = delegate { }; public CancellationToken Token; public string LastManifestText; public const string BaseUrl = "https://launcher-updates.example/updates/";
+        public readonly string Root; public Action<string, int> Progress = delegate { }; public CancellationToken Token; public string LastManifestText;
+        // ELTABEX_UPDATES_URL points the launcher at another update server.
+        public static string BaseUrl { get { return Environment.GetEnvironmentVariable("ELTABEX_UPDATES_URL") ?? "https://launcher-updates.example/updates/"; } }
         public UpdateEngine(string root) { Root = Path.GetFullPath(root); }
         public static bool IsGameRunning() { return Process.GetProcessesByName("Game").Length > 0 || Process.GetProcessesByName("Diablo II").Length > 0; }
         public static void CheckGameClosed() { if (IsGameRunning()) throw new InvalidOperationException("Cierra Diablo II antes de instalar, reparar o actualizar."); }
         /// <summary>
-        /// Only HTTPS on the default port to the fixed host is allowed. The TLS setting applies to
-        /// the whole process.
+        /// Only HTTPS to the host and port of BaseUrl is allowed. The TLS setting applies to the
+        /// whole process.
         /// </summary>
-        static HttpWebResponse Get(Uri url) { if (url.Scheme != "https" || url.Host != "launcher-updates.example" || !url.IsDefaultPort) throw new InvalidDataException("Servidor de descarga no permitido."); ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+        static HttpWebResponse Get(Uri url) { var server = new Uri(BaseUrl); if (url.Scheme != "https" || url.Host != server.Host || url.Port != server.Port) throw new InvalidDataException("Servidor de descarga no permitido."); ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             // Redirects are off so the host check in this method also covers the final server. Any
             // status other than 200 is refused.
             var req = (HttpWebRequest)WebRequest.Create(url); req.AllowAutoRedirect = false; req.Timeout = 30000; req.ReadWriteTimeout = 60000; req.UserAgent = "EltaBexLauncher/0.2.0"; var r = (HttpWebResponse)req.GetResponse(); if (r.StatusCode != HttpStatusCode.OK) { r.Close(); throw new IOException("Respuesta inesperada del servidor."); } return r; }
@@ -104,7 +108,7 @@ namespace EltaBex {
                 // The 8 MiB cap is checked before each write, so an oversized response stops
                 // early.
                 var b = new byte[16384]; int n; while ((n = stream.Read(b, 0, b.Length)) > 0) { Token.ThrowIfCancellationRequested(); if (ms.Length + n > 8 * 1024 * 1024) throw new InvalidDataException("Manifiesto demasiado grande."); ms.Write(b, 0, n); }
-                var text = Encoding.UTF8.GetString(ms.ToArray()); var release = Codec.Decode(text, "<RSAKeyValue><Modulus>zxIOOmChKMFtDnt4zztWEr6huJRQPQ6aaQTFph16fe4tBCMw/xqWeCGJsu9zVDegK1QaXPH3j1D8dWyjjQK8FVnCYT3pcCGJXz5X0T/zloqylNirsjSUVowGI4yopnEC+KzK2MUnkKXIBlikNlJ0Z4ZkK/qGjQUXvbmqPY0fK39TtTLWylgf8rtvtHjao4P58qQn0vDdurxy5Ac3RdlbQhJOl1nnaarzrYhK/rBhuIsRcbTPMVLfegRqoPCWx9TyU38JynORlZTXMHXGJqZrs11+hhVF5nm3tESapz9brkKZp856fjlX8CcH38NrGvHaTa4+3xVIrK8e6xSALruK7+ri3l89MqhfC1FiVnd5bDsIRZE45kbeNmFfqtvIQirLTDn1Iv2HDKCQzBUAqE01Uwyi3kZ+xkOvWNDJ5LKWqaqf/edGanfY7MAgGw1HrBqCCba4Ak0MdxvzHujU/tASFOTkb4NFZLqyepEMax3IgyhSoJdAXd2TYV9yCOc9Gpfd</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>"); LastManifestText = text; return release;
+                var text = Encoding.UTF8.GetString(ms.ToArray()); var release = Codec.Decode(text, Codec.PublicKey); LastManifestText = text; return release;
             }
         }
         /// <summary>
