@@ -38,7 +38,6 @@ namespace EltaBex.Tests {
         [Fact]
         public void MergeRewritesTheFirstMatchOrAppends() {
             Assert.Equal(Standard, ClientActions.MergeGateways(null));
-            var other = new[] { "other.example", "-8", "Otro" };
             Assert.Equal(new[] { "1002", "01", "other.example", "-8", "Otro", "realm.example", "-9", "Eltabex" },
                 ClientActions.MergeGateways(new[] { "1002", "01", "other.example", "-8", "Otro", "REALM.example", "-9", "Eltabex" }));
             Assert.Equal(new[] { "1002", "01", "realm.example", "-1", "Viejo", "other.example", "-8", "Otro" },
