@@ -406,7 +406,7 @@ namespace EltaBex
                             {
                                 ZipArchiveEntry info = zip.CreateEntry("equipo.txt"); using (StreamWriter w = new StreamWriter(info.Open()))
                                 {
-                                    w.WriteLine("EltaBex Launcher 0.2.0");
+                                    w.WriteLine("EltaBex Launcher " + ClientActions.Version);
                                     w.WriteLine("Fecha UTC: " + DateTime.UtcNow.ToString("o"));
                                     w.WriteLine("Windows: " + Environment.OSVersion);
                                     w.WriteLine("CLR: " + Environment.Version);
