@@ -47,10 +47,10 @@ public static class ClientActions {
     }
 
     public static void ValidateGateways(string[] list) {
-        int versao, tipo;
+        int version, type;
         // Layout is version 1002, a non-negative type, then triples of host, number and name. A
         // list of 5 entries is 2 + one triple.
-        if (list.Length < 2 || (list.Length - 2) % 3 != 0 || !int.TryParse(list[0], out versao) || versao != 1002 || !int.TryParse(list[1], out tipo) || tipo < 0) throw new InvalidDataException("Lista de servidores desconocida; se conserva sin cambios.");
+        if (list.Length < 2 || (list.Length - 2) % 3 != 0 || !int.TryParse(list[0], out version) || version != 1002 || !int.TryParse(list[1], out type) || type < 0) throw new InvalidDataException("Lista de servidores desconocida; se conserva sin cambios.");
         for (int i = 2; i < list.Length; i += 3) {
             int port;
             if (string.IsNullOrWhiteSpace(list[i]) || string.IsNullOrWhiteSpace(list[i + 2]) || !int.TryParse(list[i + 1], out port)) throw new InvalidDataException("Entrada de servidor incompleta; se conserva sin cambios.");
