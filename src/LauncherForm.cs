@@ -102,7 +102,7 @@ namespace EltaBex
             diagnose.Click += async delegate { await Diagnostic(); };
             Setup(cancel, "Cancelar", 636, 699, 120, 30); cancel.Enabled = false;
             cancel.Click += delegate { if (cancellation != null) { cancellation.Cancel(); status.Text = "Cancelando la descarga…"; } };
-            Controls.Add(new Label { Text = "EltaBex · Beta cerrada · Launcher 0.2.2", AutoSize = true,
+            Controls.Add(new Label { Text = "EltaBex · Beta cerrada · Launcher " + ClientActions.Version, AutoSize = true,
                 ForeColor = Color.Gray, Location = new Point(34, 706) });
             FormClosing += delegate(object sender, FormClosingEventArgs e)
             {
